@@ -1,0 +1,13 @@
+namespace UnpackTRU
+{
+    /// <summary>
+    /// Unknown is 0, so a zero-initialized value reads as Unknown.
+    /// </summary>
+    enum SceneVertexDataTypes
+    {
+        Unknown = 0,
+        Position,
+        Normal,
+        TexCoord
+    }
+}
