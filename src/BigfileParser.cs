@@ -20,6 +20,9 @@ namespace UnpackTRU
 
         public static BigfileEntry[] ListEntries(MainForm gui, string bigfile000Name)
         {
+            // Each listing numbers its repeated hashcodes from 0 again.
+            hashcodeDict.Clear();
+
             // http://stackoverflow.com/a/4048535
             Stream stm = new FileStream(bigfile000Name, FileMode.Open);
             BinaryReader bin = new BinaryReader(stm);

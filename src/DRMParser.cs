@@ -99,8 +99,8 @@ namespace UnpackTRU
 
 				// Each chunk is inflated by its own ZOutputStream into the shared destStream, so
 				// the output is the chunks concatenated in order.
-				ZOutputStream stream = new ZOutputStream(destStream);
-				stream.Write(sourceBuffer, 0, sourceBuffer.Length);
+				ZOutputStream zlibStream = new ZOutputStream(destStream);
+				zlibStream.Write(sourceBuffer, 0, sourceBuffer.Length);
 			}
 			reader.Close();
 			destStream.Flush();

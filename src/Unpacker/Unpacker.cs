@@ -21,6 +21,7 @@ namespace UnpackTRU.Unpacker
         public bool exportMeshWavefront;
         public bool exportMeshCollada;
         public bool exportMeshAscii;
+        public bool exportMeshMD5;
         public bool exportMeshTextures;
         public bool exportMeshSource;
         public bool exportScene;
@@ -351,6 +352,11 @@ namespace UnpackTRU.Unpacker
 
             if (exportMeshAscii)
                 MeshParser.ExportMeshAscii(bigfileEntry, drmEntry, renderPasses,
+                    bones, exportMeshScale);
+
+            // MD5 output, like Collada, is produced only for meshes that have bones.
+            if (exportMeshMD5 && bones.Length > 0)
+                MD5Exporter.ExportMD5Mesh(bigfileEntry, drmEntry, renderPasses,
                     bones, exportMeshScale);
 
             if (exportMeshTextures)
