@@ -18,18 +18,27 @@ namespace UnpackTRU.Tests
     public abstract class TestFolder : IDisposable
     {
         private readonly string previousDir = Directory.GetCurrentDirectory();
-        protected readonly string dir = Path.Combine(Path.GetTempPath(), "unpacktru-" + Guid.NewGuid().ToString("N"));
+        private readonly string root = Path.Combine(Path.GetTempPath(), "unpacktru-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>
+        /// MainForm keeps its cache beside the current directory under Mono ("work\cache"), so the
+        /// current directory is a folder inside the one that is deleted afterwards.
+        /// </summary>
         protected TestFolder()
         {
-            Directory.CreateDirectory(dir);
-            Directory.SetCurrentDirectory(dir);
+            Directory.CreateDirectory(Path.Combine(root, "work"));
+            Directory.SetCurrentDirectory(Path.Combine(root, "work"));
         }
 
         public void Dispose()
         {
             Directory.SetCurrentDirectory(previousDir);
-            Directory.Delete(dir, true);
+            Directory.Delete(root, true);
+        }
+
+        protected static void Set(object target, string field, object value)
+        {
+            target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
         }
 
         protected static object Call(object target, string method, params object[] args)
