@@ -33,17 +33,13 @@ namespace UnpackTRU.Tests
             (TestData.Shaders, 0x51, ShaderSection, 0),
             (0x0102, 0x52, TestData.Tagged("other", 10), 0));
 
-        private Unpacker.Unpacker Export(byte[] entry, bool shaders)
+        private static void Export(byte[] entry, bool shaders)
         {
-            string bigfile = TestData.Bigfile("game", (0xD0000001u, TestData.All, entry));
-            using (var form = new MainForm())
+            Unpack(TestData.Bigfile("game", (0xD0000001u, TestData.All, entry)), unpacker =>
             {
-                var unpacker = new Unpacker.Unpacker(form);
                 unpacker.exportDDS = unpacker.exportOtherInDRM = unpacker.exportCDRMSource = unpacker.exportDRMSource = true;
                 unpacker.exportShaders = shaders;
-                unpacker.Unpack(bigfile, BigfileParser.ListEntries(form, bigfile).ToList());
-                return unpacker;
-            }
+            });
         }
 
         [Fact]

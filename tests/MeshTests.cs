@@ -165,14 +165,12 @@ namespace UnpackTRU.Tests
                 (TestData.Material, 0x101, TestData.MaterialSection((0x11, 0)), 0),
                 (TestData.PCD9, 0x10, TestData.Pcd9("DXT1", 4, 4, 0, 1, new byte[8]), 0),
                 (TestData.PCD9, 0x11, TestData.Pcd9("DXT1", 4, 4, 0, 1, new byte[8]), 0))));
-            using (var form = new MainForm())
+            Unpack(bigfile, unpacker =>
             {
-                var unpacker = new Unpacker.Unpacker(form);
                 unpacker.exportMesh = unpacker.exportMeshWavefront = unpacker.exportMeshCollada = unpacker.exportMeshAscii = true;
                 unpacker.exportMeshMD5 = unpacker.exportMeshTextures = unpacker.exportMeshSource = true;
                 unpacker.exportMeshScale = 0.5;
-                unpacker.Unpack(bigfile, BigfileParser.ListEntries(form, bigfile).ToList());
-            }
+            });
 
             string folder = "D0000001_0_0200\\";
             Assert.Equal(mesh, File.ReadAllBytes("D0000001_0_0200.mesh"));

@@ -102,14 +102,12 @@ namespace UnpackTRU.Tests
                 (TestData.PCD9, 0x20, texture, 0),
                 (TestData.PCD9, 0x21, texture, 0),
                 (TestData.PCD9, 0x30, texture, 0))));
-            using (var form = new MainForm())
+            Unpack(bigfile, unpacker =>
             {
-                var unpacker = new Unpacker.Unpacker(form);
                 unpacker.exportScene = unpacker.exportSceneWavefront = unpacker.exportSceneMeshAscii = unpacker.exportSceneRegroup = true;
                 unpacker.exportSceneTextures = unpacker.exportSceneTextureCategory = unpacker.exportSceneSource = true;
                 unpacker.exportSceneScale = 0.5;
-                unpacker.Unpack(bigfile, BigfileParser.ListEntries(form, bigfile).ToList());
-            }
+            });
 
             string folder = "D0000001_0_0300\\";
             Assert.Equal(scene, File.ReadAllBytes("D0000001_0_0300.scene"));

@@ -41,6 +41,20 @@ namespace UnpackTRU.Tests
             target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
         }
 
+        /// <summary>
+        /// Lists the bigfile and exports all its entries with the options set, as EXPORT SELECTED
+        /// does after the options dialog.
+        /// </summary>
+        protected static void Unpack(string bigfile, Action<Unpacker.Unpacker> options)
+        {
+            using (var form = new MainForm())
+            {
+                var unpacker = new Unpacker.Unpacker(form);
+                options(unpacker);
+                unpacker.Unpack(bigfile, BigfileParser.ListEntries(form, bigfile).ToList());
+            }
+        }
+
         protected static object Call(object target, string method, params object[] args)
         {
             return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
