@@ -24,7 +24,7 @@ namespace UnpackTRU
             hashcodeDict.Clear();
 
             // http://stackoverflow.com/a/4048535
-            Stream stm = new FileStream(bigfile000Name, FileMode.Open);
+            Stream stm = new FileStream(bigfile000Name, FileMode.Open, FileAccess.Read);
             BinaryReader bin = new BinaryReader(stm);
 
             // The table holds all hashcodes first, then one 16-byte record per entry in the same
@@ -152,7 +152,7 @@ namespace UnpackTRU
         {
             string bigfileName = DeriveBigfileName(bigfile000Name, entry.bigfileID);
 
-            FileStream stream = new FileStream(bigfileName, FileMode.Open);
+            FileStream stream = new FileStream(bigfileName, FileMode.Open, FileAccess.Read);
             stream.Position = entry.offset;
 
             byte[] rawStream = new byte[entry.length];

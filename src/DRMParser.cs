@@ -16,7 +16,7 @@ namespace UnpackTRU
 			}
 
 			string bigfileName = BigfileParser.DeriveBigfileName(bigfile000Name, entry.bigfileID);
-			FileStream bigFile = new FileStream(bigfileName, FileMode.Open);
+			FileStream bigFile = new FileStream(bigfileName, FileMode.Open, FileAccess.Read);
 			bigFile.Position = entry.offset;
 			byte[] magicBytes = new byte[4];
 			bigFile.Read(magicBytes, 0, magicBytes.Length);
@@ -34,7 +34,7 @@ namespace UnpackTRU
 			}
 
 			string bigfileName = BigfileParser.DeriveBigfileName(bigfile000Name, entry.bigfileID);
-			FileStream bigFile = new FileStream(bigfileName, FileMode.Open);
+			FileStream bigFile = new FileStream(bigfileName, FileMode.Open, FileAccess.Read);
 			bigFile.Position = entry.offset;
 			byte[] magicBytes = new byte[4];
 			bigFile.Read(magicBytes, 0, magicBytes.Length);

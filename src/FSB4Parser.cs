@@ -18,9 +18,7 @@ namespace UnpackTRU
             }
             
             String bigfileToUse = BigfileParser.DeriveBigfileName(bigfile000Name, entry.bigfileID);
-            // FileMode.Open with no FileAccess argument requests read-write access, so a read-only
-            // or locked bigfile makes this throw rather than return false.
-            FileStream bigfileStream = new FileStream(bigfileToUse, FileMode.Open);
+            FileStream bigfileStream = new FileStream(bigfileToUse, FileMode.Open, FileAccess.Read);
             bigfileStream.Position = entry.offset;
             byte[] bytes = new byte[4];
             bigfileStream.Read(bytes, 0, 4);

@@ -17,7 +17,7 @@ namespace UnpackTRU
                 return false;
 
             string bigfileName = BigfileParser.DeriveBigfileName(bigfile000Name, entry.bigfileID);
-            Stream stream = new FileStream(bigfileName, FileMode.Open);
+            Stream stream = new FileStream(bigfileName, FileMode.Open, FileAccess.Read);
             BinaryReader reader = new BinaryReader(stream);
 
             reader.BaseStream.Position = entry.offset;

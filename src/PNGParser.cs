@@ -16,8 +16,7 @@ namespace UnpackTRU
             }
 
             String bigfileToUse = BigfileParser.DeriveBigfileName(bigfile000Name, entry.bigfileID);
-            // Read-write open as in the FSB4 check; an unreadable or locked bigfile throws here.
-            FileStream bigfileStream = new FileStream(bigfileToUse, FileMode.Open);
+            FileStream bigfileStream = new FileStream(bigfileToUse, FileMode.Open, FileAccess.Read);
             bigfileStream.Position = entry.offset;
             byte[] bytes = new byte[4];
             bigfileStream.Read(bytes, 0, 4);

@@ -16,7 +16,7 @@ namespace UnpackTRU
 
             string bigfileName = BigfileParser.DeriveBigfileName(bigfile000Name,
                 entry.bigfileID);
-            FileStream stream = new FileStream(bigfileName, FileMode.Open);
+            FileStream stream = new FileStream(bigfileName, FileMode.Open, FileAccess.Read);
             stream.Position = entry.offset;
 
             byte[] prefix = new byte[4];

@@ -9,7 +9,15 @@ namespace UnpackTRU.Tests
 {
     public class TableTests : TestFolder
     {
-        private readonly string bigfile = TestData.Bigfile("game", TestData.EveryKind());
+        private readonly string bigfile;
+
+        /// <summary>
+        /// Builds the bigfile in the test's folder, which the base constructor has made current.
+        /// </summary>
+        public TableTests()
+        {
+            bigfile = TestData.Bigfile("game", TestData.EveryKind());
+        }
 
         /// <summary>
         /// Lists the bigfile as the Browse button's thread does, on this thread.
@@ -33,6 +41,11 @@ namespace UnpackTRU.Tests
         public void SecondListingOfTheSameFileComesFromTheCache()
         {
             string[] first;
+            // An earlier listing in the same run leaves the repeated hashcodes numbered from 0.
+            using (var form = new MainForm())
+            {
+                BigfileParser.ListEntries(form, bigfile);
+            }
             using (MainForm form = ListedForm())
             {
                 first = Column(form, 2);
@@ -92,6 +105,9 @@ namespace UnpackTRU.Tests
         public void ExportWritesCopiesAndConvertsRawAndLang()
         {
             var kinds = TestData.EveryKind();
+            // Another reader holds both files open, sharing them for reading only.
+            using (new FileStream("game.000", FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (new FileStream("game.001", FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var form = new MainForm())
             {
                 BigfileEntry[] entries = BigfileParser.ListEntries(form, bigfile);
