@@ -29,7 +29,7 @@ namespace UnpackTRU
             } 
             while (!IsTextureRecord(buffer));
 
-            // Stops at the first earlier block that doesn't match.
+            // Stops at the first earlier block that doesn't match, or at the stream's start.
             while (IsTextureRecord(buffer))
             {
                 byte category = buffer[8];
@@ -62,6 +62,10 @@ namespace UnpackTRU
 
                 stream.Read(buffer, 0, buffer.Length);
                 entryOffset -= buffer.Length;
+                if (entryOffset < 0)
+                {
+                    break;
+                }
                 stream.Position = entryOffset;
                 stream.Read(buffer, 0, buffer.Length);
             }

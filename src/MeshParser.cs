@@ -642,8 +642,9 @@ namespace UnpackTRU {
                     meshVertex.boneIndices = (int[]) boneIndices.Clone();
                     meshVertex.boneWeights = (float[]) boneWeights.Clone();
                 } else {
-                    meshVertex.boneIndices = new int[0];
-                    meshVertex.boneWeights = new float[0];
+                    // No bone map: four zero weights, as the skinned exports read four per vertex.
+                    meshVertex.boneIndices = new int[4];
+                    meshVertex.boneWeights = new float[4];
                 }
 
                 meshVertices.Add(meshVertex);
@@ -701,8 +702,10 @@ namespace UnpackTRU {
             for (int i = 0; i < matEntryCount; i++) {
                 uint hashcode = input.ReadUInt32();
                 List<DRMEntry> drmEntries = drmHashTable.GetDRMEntries(hashcode, DRMEntryType.Material);
-                // Each hash must resolve to exactly one material entry. More than one throws here,
-                // and none throws on the [0] access.
+                // A hash with no material entry here leaves its slot null, and more than one throws.
+                if (drmEntries == null || drmEntries.Count == 0) {
+                    continue;
+                }
                 if (drmEntries.Count > 1) {
                     throw new Exception("Ambiguous material hashcode reference!");
                 }
@@ -713,6 +716,10 @@ namespace UnpackTRU {
         }
 
         private static MaterialTextureEntry[] MaterialEntryToTextureEntries(DRMEntry materialDRMEntry, Stream drmStream, DRMHashTable drmHashTable) {
+            // A material with no entry here has no textures.
+            if (materialDRMEntry == null) {
+                return new MaterialTextureEntry[0];
+            }
             Stream extractedMaterialStream = DRMParser.ExtractEntry(drmStream, materialDRMEntry);
             MaterialTextureEntry[] materialTextureEntries = MaterialParser.ParseMaterial(extractedMaterialStream, drmHashTable);
             return materialTextureEntries;

@@ -108,11 +108,11 @@ namespace UnpackTRU
 
         private static MaterialTextureEntry[] TextureGroupIDToTextureEntries(int textureGroupID, Stream drmStream, DRMHashTable drmHashTable, DRMEntry[] materialDRMEntries)
         {
-            // A texture group with no material entry yields null textures.
+            // A texture group with no material entry yields no textures.
             DRMEntry materialDRMEntry = materialDRMEntries[textureGroupID];
             if (materialDRMEntry == null)
             {
-                return null;
+                return new MaterialTextureEntry[0];
             }
             Stream materialStream = DRMParser.ExtractEntry(drmStream, materialDRMEntry);
             MaterialTextureEntry[] textureEntries = MaterialParser.ParseMaterial(materialStream, drmHashTable);
@@ -158,7 +158,11 @@ namespace UnpackTRU
             {
                 uint hashcode = input.ReadUInt32();
                 List<DRMEntry> drmEntries = drmHashTable.GetDRMEntries(hashcode, DRMEntryType.Material);
-                // Each material hash must resolve to exactly one entry, and several matches throw.
+                // A hash with no material entry here leaves its slot null, and several matches throw.
+                if (drmEntries == null || drmEntries.Count == 0)
+                {
+                    continue;
+                }
                 if (drmEntries.Count > 1)
                 {
                     throw new Exception("Ambiguous material hashcode reference!");

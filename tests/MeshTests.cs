@@ -39,10 +39,12 @@ namespace UnpackTRU.Tests
         /// A mesh section as MeshParser reads it: a header of table addresses (each stored 16 less
         /// than the position it names), the vertex format, the meshes' vertices and bone maps,
         /// the mesh, index, render pass and material tables, and the bones at the end behind a
-        /// marker block of the given layout (0 for none that matches).
+        /// marker block of the given layout (0 for none that matches). The mesh numbered unmapped
+        /// has no bone map and a format without the bone attributes.
         /// </summary>
         private static byte[] MeshSection((int vertexCount, int faceCount, byte[] vertices)[] meshes, ushort[] indices,
-            (int indexOffset, int faceCount, int materialID)[] passes, uint[] materials, (float, float, float, int)[] bones, int markers)
+            (int indexOffset, int faceCount, int materialID)[] passes, uint[] materials, (float, float, float, int)[] bones, int markers,
+            int unmapped = -1)
         {
             var stream = new MemoryStream();
             var w = new BinaryWriter(stream);
@@ -50,16 +52,20 @@ namespace UnpackTRU.Tests
             var addresses = new Dictionary<int, uint>();
             System.Action<int> at = field => addresses[field] = (uint)stream.Position - 16;
 
-            at(0);
-            w.Write(new byte[8]);
-            w.Write((ushort)5);
-            w.Write((ushort)28);
-            w.Write(0);
-            foreach (var (offset, code) in new[] { (0, 2), (12, 5), (16, 0x13), (20, 6), (24, 7) })
+            foreach (int format in new[] { 0, 2 })
             {
+                at(format);
+                var attributes = new[] { (0, 2), (12, 5), (16, 0x13), (20, 6), (24, 7) }.Take(5 - format).ToArray();
+                w.Write(new byte[8]);
+                w.Write((ushort)attributes.Length);
+                w.Write((ushort)28);
                 w.Write(0);
-                w.Write((ushort)offset);
-                w.Write((ushort)code);
+                foreach (var (offset, code) in attributes)
+                {
+                    w.Write(0);
+                    w.Write((ushort)offset);
+                    w.Write((ushort)code);
+                }
             }
             at(1);
             w.Write(0);
@@ -74,11 +80,11 @@ namespace UnpackTRU.Tests
             for (int i = 0; i < meshes.Length; i++)
             {
                 w.Write(new byte[12]);
-                w.Write(3);
+                w.Write(i == unmapped ? 0 : 3);
                 w.Write(addresses[1]);
                 w.Write(addresses[0x100 + i]);
                 w.Write(new byte[12]);
-                w.Write(addresses[0]);
+                w.Write(addresses[i == unmapped ? 2 : 0]);
                 w.Write(meshes[i].vertexCount);
                 w.Write(0);
                 w.Write(meshes[i].faceCount);
@@ -212,6 +218,29 @@ namespace UnpackTRU.Tests
         }
 
         [Fact]
+        public void SubmeshWithoutBoneMapAndMaterialFromElsewhereStillExport()
+        {
+            byte[] mesh = MeshSection(new[] { (3, 1, Square.Take(3 * 28).ToArray()), (4, 2, Square) }, new ushort[] { 0, 1, 2, 1, 3, 2, 0, 1, 3 },
+                new[] { (0, 1, 0), (3, 2, 1) }, new uint[] { 0x100, 0x1FF }, Skeleton, 1, 1);
+            string bigfile = TestData.Bigfile("game", (0xD0000001u, TestData.All, TestData.Drm(
+                (TestData.Mesh, 0x200, mesh, 0),
+                (TestData.Material, 0x100, TestData.MaterialSection((0x10, 0)), 0),
+                (TestData.PCD9, 0x10, TestData.Pcd9("DXT1", 4, 4, 0, 1, new byte[8]), 0))));
+            Unpack(bigfile, unpacker =>
+            {
+                unpacker.exportMesh = unpacker.exportMeshWavefront = unpacker.exportMeshCollada = unpacker.exportMeshAscii = true;
+                unpacker.exportMeshMD5 = unpacker.exportMeshTextures = true;
+            });
+
+            // The second mesh's four vertices get no bone influences, and its material no textures.
+            string folder = "D0000001_0_0200\\";
+            Assert.Equal(8, File.ReadAllLines(folder + "model.mesh.ascii").Count(line => line == "0 0 0 0"));
+            Assert.Contains("   numweights 0", File.ReadAllLines(folder + "model.md5mesh"));
+            Assert.True(File.Exists(folder + "model.dae") && File.Exists(folder + "x001A.dds"));
+            Assert.False(File.Exists(folder + "x002A.dds"));
+        }
+
+        [Fact]
         public void RenderPassesSliceTheIndexBufferAcrossMeshesAndRegroupByMaterial()
         {
             byte[] triangle = Square.Take(3 * 28).ToArray();
@@ -262,6 +291,10 @@ namespace UnpackTRU.Tests
             Assert.True(File.Exists("out\\x005A_01.dds"));
             Assert.True(File.Exists("out\\x005B_01.dds"));
             Assert.False(File.Exists("out\\x005C_01.dds"));
+
+            // Records that run to the stream's start end there.
+            Assert.Equal(new[] { 0x10u, 0x11u }, MaterialParser.ParseMaterial(new MemoryStream(
+                TestData.MaterialSection((0x11, 0), (0x10, 0)).Skip(16).ToArray()), hashTable).Select(t => t.drmEntry.hashcode).ToArray());
         }
     }
 }

@@ -79,20 +79,24 @@ namespace UnpackTRU.Tests
             return stream.ToArray();
         }
 
+        /// <summary>
+        /// The corners of a square with two UV layers.
+        /// </summary>
+        private static readonly byte[] Vertices = new[] { (0, 0), (10, 0), (0, 10), (10, 10) }.SelectMany(p => TestData.Bytes(w =>
+        {
+            w.Write((float)p.Item1);
+            w.Write((float)p.Item2);
+            w.Write(0f);
+            w.Write((short)(p.Item1 * 1024 / 10));
+            w.Write((short)512);
+            w.Write((short)1024);
+            w.Write((short)(p.Item2 * 1024 / 10));
+        })).ToArray();
+
         [Fact]
         public void SceneExportWritesTexturedAndLightmappedObjAsciiTexturesAndLightmaps()
         {
-            byte[] vertices = new[] { (0, 0), (10, 0), (0, 10), (10, 10) }.SelectMany(p => TestData.Bytes(w =>
-            {
-                w.Write((float)p.Item1);
-                w.Write((float)p.Item2);
-                w.Write(0f);
-                w.Write((short)(p.Item1 * 1024 / 10));
-                w.Write((short)512);
-                w.Write((short)1024);
-                w.Write((short)(p.Item2 * 1024 / 10));
-            })).ToArray();
-            byte[] scene = SceneSection(vertices, 4, new ushort[] { 0, 1, 2, 1, 3, 2 }, new[] { (0, 0, 0), (1, 0, -1) },
+            byte[] scene = SceneSection(Vertices, 4, new ushort[] { 0, 1, 2, 1, 3, 2 }, new[] { (0, 0, 0), (1, 0, -1) },
                 new[] { (0, 3, 0), (1, 3, 3) }, new uint[] { 0x30 }, new uint[] { 0x100, 0x101 });
             byte[] texture = TestData.Pcd9("DXT1", 4, 4, 0, 1, new byte[8]);
             string bigfile = TestData.Bigfile("game", (0xD0000001u, TestData.All, TestData.Drm(
@@ -139,6 +143,27 @@ namespace UnpackTRU.Tests
             Assert.Contains("1 # textures", ascii);
             Assert.Equal(2, ascii.Count(l => l == "0 1 2"));
             Assert.True(File.Exists(folder + "x001A_00.dds") && File.Exists(folder + "x002A_02.dds") && File.Exists(folder + "y001.dds"));
+        }
+
+        [Fact]
+        public void MaterialFromElsewhereExportsItsGroupWithoutTextures()
+        {
+            byte[] scene = SceneSection(Vertices, 4, new ushort[] { 0, 1, 2, 1, 3, 2 }, new[] { (0, 0, -1), (1, 0, -1) },
+                new[] { (0, 3, 0), (1, 3, 3) }, new uint[0], new uint[] { 0x100, 0x1FF });
+            string bigfile = TestData.Bigfile("game", (0xD0000001u, TestData.All, TestData.Drm(
+                (TestData.Scene, 0x300, scene, 0),
+                (TestData.Material, 0x100, TestData.MaterialSection((0x20, 0)), 0),
+                (TestData.PCD9, 0x20, TestData.Pcd9("DXT1", 4, 4, 0, 1, new byte[8]), 0))));
+            Unpack(bigfile, unpacker =>
+            {
+                unpacker.exportScene = unpacker.exportSceneWavefront = unpacker.exportSceneMeshAscii = unpacker.exportSceneTextures = true;
+            });
+
+            string textured = "D0000001_0_0300\\textured\\";
+            Assert.Equal(new[] { "usemtl xTexture1", "usemtl xTexture2" }, Lines(textured + "model.obj", "usemtl"));
+            Assert.True(File.Exists(textured + "x001A.dds") && File.Exists("D0000001_0_0300\\x001A.dds"));
+            Assert.Contains("x002.dds", File.ReadAllLines("D0000001_0_0300\\model.mesh.ascii"));
+            Assert.False(File.Exists(textured + "x002A.dds"));
         }
 
         private static SceneRenderGroup Group(int textureGroup, params uint[] missing)
