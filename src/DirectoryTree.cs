@@ -43,7 +43,8 @@ namespace UnpackTRU
             string rootPath = dirPath.Substring(0, 2);
             foreach (TreeNode child in Nodes)
             {
-                if (child.Text == rootPath)
+                // Drive letters are matched case-insensitively, as the folders below are.
+                if (child.Text.ToLower() == rootPath.ToLower())
                 {
                     node = child;
                     break;

@@ -61,8 +61,8 @@ namespace UnpackTRU.Unpacker
 
             // The StreamWriter constructor replaces any existing model.dae.
             string outputFilename = string.Format("{0}\\model.dae", outputDirectory);
+            using (StreamWriter output = new StreamWriter(outputFilename))
             {
-                StreamWriter output = new StreamWriter(outputFilename);
                 output.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                 output.WriteLine("<COLLADA xmlns=\"http://www.collada.org/2005/11/COLLADASchema\" version=\"1.4.1\">");
                 output.WriteLine("  <asset>");
