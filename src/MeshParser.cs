@@ -378,8 +378,8 @@ namespace UnpackTRU {
 
                 // The offset counts indices, so dividing by 3 gives a face number. For example,
                 // offset 300 is face 100, which FaceIndexToMeshDesc maps to the mesh holding it.
-                int endIndex = globIndexOffset / 3;
-                MeshDesc meshDesc = FaceIndexToMeshDesc(endIndex, meshDescs);
+                int faceIndex = globIndexOffset / 3;
+                MeshDesc meshDesc = FaceIndexToMeshDesc(faceIndex, meshDescs);
 
                 MeshRenderPass meshRenderPass = new MeshRenderPass();
                 meshRenderPass.normalCount = meshDesc.vertexFormat.normalCount;
@@ -434,7 +434,7 @@ namespace UnpackTRU {
             input.BaseStream.Position = 0x80;
             uint meshDescTableAddr = input.ReadUInt32();
             // 0xFFFFFFFF means there is no mesh table, and the result is an empty list.
-            if (meshDescTableAddr == (uint) 0xFFFFFFFF) {
+            if (meshDescTableAddr == 0xFFFFFFFF) {
                 return meshDescs;
             }
 
@@ -447,9 +447,9 @@ namespace UnpackTRU {
                 input.BaseStream.Position += 12;
                 int boneMapLen = input.ReadInt32();
                 uint boneMapAddr = input.ReadUInt32();
-                uint vertexFormatDescTableAddr = input.ReadUInt32();
+                uint vertexTableAddr = input.ReadUInt32();
 
-                meshDesc.vertexTableAddr = vertexFormatDescTableAddr + 16;
+                meshDesc.vertexTableAddr = vertexTableAddr + 16;
 
                 input.BaseStream.Position += 12;
                 uint vertexFormatDescAddr = input.ReadUInt32();
@@ -487,23 +487,23 @@ namespace UnpackTRU {
             MeshVertexFormat vertexFormat = new MeshVertexFormat();
             input.BaseStream.Position += 8;
 
-            int count1 = input.ReadUInt16(); // data type count
+            int dataTypeCount = input.ReadUInt16();
             int totalSize = input.ReadUInt16(); // total data size
             input.BaseStream.Position += 4;
 
             vertexFormat.totalSize = totalSize;
-            vertexFormat.dataTypes = new MeshVertexDataTypes[count1];
-            vertexFormat.dataOffsets = new int[count1];
+            vertexFormat.dataTypes = new MeshVertexDataTypes[dataTypeCount];
+            vertexFormat.dataOffsets = new int[dataTypeCount];
             vertexFormat.normalCount = 0;
             vertexFormat.texCoordCount = 0;
 
-            for (int i = 0; i < count1; i++) {
+            for (int i = 0; i < dataTypeCount; i++) {
                 input.BaseStream.Position += 4;
 
-                int count2 = input.ReadUInt16();
-                int code2 = input.ReadUInt16();
+                int dataOffset = input.ReadUInt16();
+                int dataTypeCode = input.ReadUInt16();
 
-                switch (code2) {
+                switch (dataTypeCode) {
                     case 0x02:
                         vertexFormat.dataTypes[i] = MeshVertexDataTypes.Position;
                         break;
@@ -526,16 +526,16 @@ namespace UnpackTRU {
                         break;
                 }
 
-                vertexFormat.dataOffsets[i] = count2;
+                vertexFormat.dataOffsets[i] = dataOffset;
             }
 
-            vertexFormat.dataSizes = new int[count1];
+            vertexFormat.dataSizes = new int[dataTypeCount];
             // For example, offsets 0, 12 and 16 with totalSize 24 give sizes 12, 4 and 8. At least
             // one attribute is required, or the last index is -1.
-            for (int i = 0; i < count1 - 1; i++) {
+            for (int i = 0; i < dataTypeCount - 1; i++) {
                 vertexFormat.dataSizes[i] = vertexFormat.dataOffsets[i + 1] - vertexFormat.dataOffsets[i];
             }
-            vertexFormat.dataSizes[count1 - 1] = totalSize - vertexFormat.dataOffsets[count1 - 1];
+            vertexFormat.dataSizes[dataTypeCount - 1] = totalSize - vertexFormat.dataOffsets[dataTypeCount - 1];
 
             return vertexFormat;
         }
@@ -579,9 +579,9 @@ namespace UnpackTRU {
 
                     switch (vertexFormat.dataTypes[d]) {
                         case MeshVertexDataTypes.Position:
-                            x = input.ReadSingle() * 1f;
-                            y = input.ReadSingle() * 1f;
-                            z = input.ReadSingle() * 1f;
+                            x = input.ReadSingle();
+                            y = input.ReadSingle();
+                            z = input.ReadSingle();
                             break;
                         case MeshVertexDataTypes.Normal:
                             double nxRaw = ReadNormalComponent(input);
@@ -600,10 +600,8 @@ namespace UnpackTRU {
                         case MeshVertexDataTypes.TexCoord:
                             // Signed fixed point with 11 fractional bits, so 1024 becomes 0.5 and
                             // -2048 becomes -1.
-                            float tu0f = input.ReadInt16() / 2048f;
-                            float tv0f = input.ReadInt16() / 2048f;
-                            tu.Add(tu0f);
-                            tv.Add(tv0f);
+                            tu.Add(input.ReadInt16() / 2048f);
+                            tv.Add(input.ReadInt16() / 2048f);
                             break;
                         case MeshVertexDataTypes.BoneWeights:
                             boneWeights[0] = input.ReadByte() / 255f;
@@ -668,7 +666,7 @@ namespace UnpackTRU {
             input.BaseStream.Position = 0x88;
             uint faceTableAddr = input.ReadUInt32();
             // 0xFFFFFFFF means there is no face table, and the result is an empty list.
-            if (faceTableAddr == (uint) 0xFFFFFFFF) {
+            if (faceTableAddr == 0xFFFFFFFF) {
                 return indices;
             }
 
@@ -679,8 +677,7 @@ namespace UnpackTRU {
 
             input.BaseStream.Position = faceTableAddr + 16;
             for (int i = 0; i < count; i++) {
-                int indexOffset = input.ReadUInt16();
-                indices.Add(indexOffset);
+                indices.Add(input.ReadUInt16());
             }
 
             return indices;
@@ -843,7 +840,7 @@ namespace UnpackTRU {
         /// on the way.
         /// </summary>
         public void CalculateAbsPosition() {
-            var tmpVar = this.AbsPosition;
+            _ = AbsPosition;
         }
 
         public Point AbsPosition {
