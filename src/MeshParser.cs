@@ -723,23 +723,23 @@ namespace UnpackTRU {
         }
 
         private static List<MeshRenderPass> GroupRenderPassesByMaterial(List<MeshRenderPass> renderPasses) {
-            Dictionary<string, List<MeshRenderPass>> tmpRenderPasses = new Dictionary<string, List<MeshRenderPass>>();
+            Dictionary<string, List<MeshRenderPass>> renderPassGroups = new Dictionary<string, List<MeshRenderPass>>();
 
             foreach (MeshRenderPass renderPass in renderPasses) {
-                List<MeshRenderPass> targetRenderPass;
+                List<MeshRenderPass> renderPassGroup;
                 // The key includes the normal and texture coordinate counts, so that only passes
                 // with the same vertex layout are merged.
                 string key = String.Format("{0},{1},{2}", renderPass.materialID, renderPass.normalCount, renderPass.texCoordCount);
-                if (!tmpRenderPasses.TryGetValue(key, out targetRenderPass)) {
-                    targetRenderPass = new List<MeshRenderPass>();
-                    tmpRenderPasses[key] = targetRenderPass;
+                if (!renderPassGroups.TryGetValue(key, out renderPassGroup)) {
+                    renderPassGroup = new List<MeshRenderPass>();
+                    renderPassGroups[key] = renderPassGroup;
                 }
-                targetRenderPass.Add(renderPass);
+                renderPassGroup.Add(renderPass);
             }
 
             List<MeshRenderPass> groupedRenderPasses = new List<MeshRenderPass>();
-            foreach (List<MeshRenderPass> tmpRenderPass in tmpRenderPasses.Values) {
-                groupedRenderPasses.Add(MergeRenderPasses(tmpRenderPass));
+            foreach (List<MeshRenderPass> renderPassGroup in renderPassGroups.Values) {
+                groupedRenderPasses.Add(MergeRenderPasses(renderPassGroup));
             }
 
             return groupedRenderPasses;
