@@ -6,8 +6,6 @@ using System.IO;
 
 using UnpackTRU.Unpacker;
 
-using UnpackTRU;
-
 namespace UnpackTRU
 {
     class SceneParser
@@ -146,11 +144,11 @@ namespace UnpackTRU
 
         private static DRMEntry[] ParseMaterial(BinaryReader input, DRMHashTable drmHashTable)
         {
-            input.BaseStream.Position = 16;   //  seek first 8-byte table entry count
-            int num08ByteEntries = input.ReadInt32();
+            input.BaseStream.Position = 16;   //  seek lightmap table count
+            int numLightmaps = input.ReadInt32();
             // This skips the lightmap hashes, because the material table begins directly after
             // them.
-            input.BaseStream.Position += num08ByteEntries * 4;
+            input.BaseStream.Position += numLightmaps * 4;
 
             int numMaterialEntries = input.ReadInt32();
             DRMEntry[] materialEntries = new DRMEntry[numMaterialEntries];
@@ -238,7 +236,7 @@ namespace UnpackTRU
 
         private static void ParseVertexFormats(BinaryReader input, uint mainOffset, SceneMeshDesc[] meshDescs)
         {
-            //  seek pointer to vertex block descriptors
+            //  seek pointer to vertex formats
             input.BaseStream.Position = 48 + mainOffset;
             uint vertexDataOffset = input.ReadUInt32();
             //  seek to vertex data entries
@@ -360,10 +358,8 @@ namespace UnpackTRU
                                 // Texture coordinates are signed 16-bit fixed point scaled by
                                 // 2048. For example, 2048 gives 1.0 and -1024 gives -0.5, so the
                                 // range is about -16..16.
-                                float tU = input.ReadInt16() / 2048.0f;
-                                float tV = input.ReadInt16() / 2048.0f;
-                                tu.Add(tU);
-                                tv.Add(tV);
+                                tu.Add(input.ReadInt16() / 2048.0f);
+                                tv.Add(input.ReadInt16() / 2048.0f);
                                 break;
                         }
                     }
@@ -428,8 +424,7 @@ namespace UnpackTRU
             uint[] offsets = new uint[numRenderPassTables];
             for (int a = 0; a < numRenderPassTables; a++)
             {
-                uint offset = input.ReadUInt32();
-                offsets[a] = offset;
+                offsets[a] = input.ReadUInt32();
             }
 
             //  process tables
@@ -893,7 +888,7 @@ namespace UnpackTRU
             convertedImageStream.Dispose();
         }
 
-        /* Function removes unused duplicate verices and indices */
+        /* Function removes unused duplicate vertices and indices */
         public static void ExportMeshAscii(BigfileEntry bigfileEntry, DRMEntry drmEntry, Stream drmStream, SceneMeshDesc[] sceneMeshDescs, double sceneScale, bool exportTextures, bool exportTextureCategory)
         {
             string dirname = String.Format("{0:X8}_{1}_{2:X4}", bigfileEntry.hashcode, bigfileEntry.fileIndex, drmEntry.hashcode);
