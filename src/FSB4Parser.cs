@@ -17,8 +17,8 @@ namespace UnpackTRU
                 return false;
             }
             
-            String bigfileToUse = BigfileParser.DeriveBigfileName(bigfile000Name, entry.bigfileID);
-            FileStream bigfileStream = new FileStream(bigfileToUse, FileMode.Open, FileAccess.Read);
+            String bigfileName = BigfileParser.DeriveBigfileName(bigfile000Name, entry.bigfileID);
+            FileStream bigfileStream = new FileStream(bigfileName, FileMode.Open, FileAccess.Read);
             bigfileStream.Position = entry.offset;
             byte[] bytes = new byte[4];
             bigfileStream.Read(bytes, 0, 4);

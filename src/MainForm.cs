@@ -52,7 +52,7 @@ namespace UnpackTRU
         {
             // Only the UI thread gets en-US; the worker threads started later use the system
             // default culture.
-            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
 
             // Taken once at startup so the cache location passed to Cacher stays fixed after the
             // output folder changes the current directory.

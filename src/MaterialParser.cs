@@ -36,7 +36,7 @@ namespace UnpackTRU
 
                 // Little-endian from bytes 0 and 1: 0x34, 0x12 gives 0x1234.
                 uint textureHashcode = (uint) (buffer[0] + buffer[1]*256);
-                System.Collections.Generic.List<DRMEntry> drmEntries = drmHashTable.GetDRMEntries(textureHashcode, DRMEntryType.PCD9);
+                List<DRMEntry> drmEntries = drmHashTable.GetDRMEntries(textureHashcode, DRMEntryType.PCD9);
                 var drmEntry = new DRMEntry();
                 if ((drmEntries != null) && (drmEntries.Count > 0))
                 {

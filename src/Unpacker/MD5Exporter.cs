@@ -13,9 +13,9 @@ namespace UnpackTRU.Unpacker
 		/// </summary>
 		public static void ExportMD5Mesh(BigfileEntry bigfileEntry, DRMEntry drmEntry, List<MeshRenderPass> meshRenderPasses, MeshBone[] meshBones, double meshScale)
 		{
-			string trimmedDrmName = String.Format("{0:X8}_{1}_{2:X4}", bigfileEntry.hashcode, bigfileEntry.fileIndex, drmEntry.hashcode);
-			System.IO.Directory.CreateDirectory(trimmedDrmName);
-			string filepath = String.Format("{0}\\model.md5mesh", trimmedDrmName);
+			string exportDirName = String.Format("{0:X8}_{1}_{2:X4}", bigfileEntry.hashcode, bigfileEntry.fileIndex, drmEntry.hashcode);
+			System.IO.Directory.CreateDirectory(exportDirName);
+			string filepath = String.Format("{0}\\model.md5mesh", exportDirName);
 			System.IO.StreamWriter stream = new System.IO.StreamWriter(filepath);
 			float scale = (float)meshScale;
 
@@ -225,8 +225,7 @@ namespace UnpackTRU.Unpacker
 			Matrix rotation = rotY * rotZ;
 			Matrix translate = Matrix.Translation(bone.start);
 
-			Matrix m = rotation * translate;
-			return m;
+			return rotation * translate;
 		}
 
 		private static Matrix InvertMatrix(Matrix m)
