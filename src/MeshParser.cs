@@ -699,7 +699,8 @@ namespace UnpackTRU {
             for (int i = 0; i < matEntryCount; i++) {
                 uint hashcode = input.ReadUInt32();
                 List<DRMEntry> drmEntries = drmHashTable.GetDRMEntries(hashcode, DRMEntryType.Material);
-                // A hash with no material entry here leaves its slot null, and more than one throws.
+                // A hash with no material entry here leaves its slot null, and more than one
+                // throws.
                 if (drmEntries == null || drmEntries.Count == 0) {
                     continue;
                 }

@@ -156,7 +156,8 @@ namespace UnpackTRU
             {
                 uint hashcode = input.ReadUInt32();
                 List<DRMEntry> drmEntries = drmHashTable.GetDRMEntries(hashcode, DRMEntryType.Material);
-                // A hash with no material entry here leaves its slot null, and several matches throw.
+                // A hash with no material entry here leaves its slot null, and several matches
+                // throw.
                 if (drmEntries == null || drmEntries.Count == 0)
                 {
                     continue;
